@@ -321,7 +321,18 @@ public partial class MainWindow : Window
             sb.AppendLine($"{Csv(item.Domain)},{Csv(item.Resolver)},{Csv(item.Nameservers)},{Csv(item.Status)}");
         }
 
-        File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
+        // A file locked by another program or not writable is reported here instead of escaping
+        // the handler and closing the program; the success message follows only a written file.
+        try
+        {
+            File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(ex.Message, "Esportazione non riuscita", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+
         MessageBox.Show("Esportazione completata.", "CSV salvato", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
